@@ -1,0 +1,23 @@
+#region
+
+using System.Collections.Generic;
+using ViperEngine.Contexts;
+using ViperEngine.GenericOps;
+using ViperEngine.Util;
+using ViperEngine.WindowNodes;
+
+#endregion
+
+namespace ViperEngine
+{
+    public class InstanceState
+    {
+
+        /// <summary>
+        /// Keyed by a long identifier; holds cache buffers for this instance.
+        /// </summary>
+        public Dictionary<long, CacheBuffer> CacheBuffers = new Dictionary<long, CacheBuffer>();
+    }
+
+
+}
