@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using Autodesk.Sequences;
 using System.Security;
-using Autodesk.Sequences.Persistence;
 
 
 namespace ViperEngine

@@ -1,10 +1,7 @@
 #region
 
 using System.Collections.Generic;
-using ViperEngine.Contexts;
-using ViperEngine.GenericOps;
 using ViperEngine.Util;
-using ViperEngine.WindowNodes;
 
 #endregion
 

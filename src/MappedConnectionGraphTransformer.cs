@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using ViperEngine.Resources;
-using ViperEngine.StringOps;
-using ViperEngine.WindowNodes;
 
 #endregion
 

@@ -3,8 +3,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using ViperEngine.WindowNodes;
-using ViperEngine.GenericOps;
 using System;
 using ViperEngine.Util;
 using ViperEngine.Resources;

@@ -8,20 +8,6 @@ using ViperEngine.Resources;
 
 namespace ViperEngine
 {
-    /// <summary>
-    /// The common lookup and registration surface shared by the plain and compound registries.
-    /// </summary>
-    interface IOperatorContext
-    {
-        bool HasOp(string opIdentifier);
-
-        ViperOp GetOp(string opIdentifier);
-
-        void RegisterOp(ViperOp op);
-
-        Dictionary<string, ViperOp> GetAllOps();
-    }
-
     public class OperatorContext : IOperatorContext
     {
         /// <summary>

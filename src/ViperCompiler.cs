@@ -755,7 +755,7 @@ namespace ViperEngine
         /// <param name="graph">The ViperGraph we retrieve the LambdaExpression from.</param>
         public static LambdaExpression BuildLambda(ViperGraph graph)
         {
-            var expanded = graph.ExpandCompounds(onReloadCallback: null);
+            var expanded = graph.ExpandCompounds();
             // Free nodes must be set up across the whole expanded graph before any compiler builds
             // a local lambda.
             SetupFunctionFreeNodes(expanded.NodeTree.ToArray());
@@ -782,7 +782,7 @@ namespace ViperEngine
         {
             // expand the compounds, compile the expression
             graph.ProcessGraphTransformations();
-            var expanded = graph.ExpandCompounds(onReloadCallback: null);
+            var expanded = graph.ExpandCompounds();
             var compiler = new ViperCompiler(expanded);
             var compiledLambda = compiler.CompileToLambdaExpression();
 
@@ -848,8 +848,12 @@ namespace ViperEngine
                 compiledLambda = (LambdaExpression)debugInfo.AddDebugInfo(compiledLambda);
             }
 
-            // compile into the method with pdb debug information
-            compiledLambda.CompileToMethod(method, DebugInfoGenerator.CreatePdbGenerator());
+            // compile into the method with pdb debug information, where the runtime can make a
+            // pdb generator (Mono cannot)
+            DebugInfoGenerator pdbGenerator = null;
+            try { pdbGenerator = DebugInfoGenerator.CreatePdbGenerator(); } catch (PlatformNotSupportedException) { }
+            if (pdbGenerator != null) compiledLambda.CompileToMethod(method, pdbGenerator);
+            else compiledLambda.CompileToMethod(method);
 
             // A MethodBuilder cannot be invoked. The runnable method is read from the type created
             // after CompileToMethod has emitted the body.

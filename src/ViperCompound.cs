@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System;
-using ViperEngine.ObjectModel;
 using ViperEngine.Serialization;
 using ViperEngine.Util;
 

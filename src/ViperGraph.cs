@@ -25,7 +25,7 @@ namespace ViperEngine
         /// </summary>
         /// <param name="rootNode">The nodes must all have been built w.r.t. the parameters and implicit parameters contained in the
         /// graph that this root belongs to.</param>
-        public ViperGraph(ViperNode rootNode, IEnumerable<ViperNode> nodes, string identifier, Guid uuid)
+        public ViperGraph(ViperNode rootNode, IEnumerable<ViperNode> nodes, string identifier, Guid identifierGuid)
         {
             // Copy the graph
             var oldToNewNodes = new Dictionary<ViperNode, ViperNode>();
@@ -44,7 +44,7 @@ namespace ViperEngine
                 RootNode = oldToNewNodes[rootNode];
             }
 
-            ContentId = uuid;
+            ContentId = identifierGuid;
             Identifier = identifier;
 
             CollectDependencies();

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Xml.Linq;
 using ViperEngine.Serialization;
-using Microsoft.Xna.Framework.Audio;
 using Autodesk.Sequences;
 using ViperEngine.Resources;
 using System.IO.Compression;

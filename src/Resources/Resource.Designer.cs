@@ -52,6 +52,15 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to An error has occurred..
+        /// </summary>
+        internal static string AnErrorHasOccurred {
+            get {
+                return ResourceManager.GetString("AnErrorHasOccurred", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Expected closing tag for &apos;{0}&apos; element..
         /// </summary>
         internal static string AnUnclosedTagExists {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Microsoft.Xna.Framework;
-using Color = Microsoft.Xna.Framework.Color;
 
 namespace ViperEngine.Serialization
 {
@@ -11,7 +10,7 @@ namespace ViperEngine.Serialization
     /// Static helpers that convert between the editable GraphObjectModel and the runtime
     /// ViperGraph, keeping slot layout and connection indices consistent in both directions.
     /// </summary>
-    public class GomUtilities
+    public static class GomUtilities
     {
         /// <summary>
         /// Appends two output slots after any existing slots, value first and then function.
@@ -48,7 +47,7 @@ namespace ViperEngine.Serialization
         /// Input and constant nodes get only outputs, output nodes get only inputs, and every other
         /// op, compound or not, gets inputs followed by the value and function outputs.
         /// </summary>
-        public static void UpdateGomNodeWithOp(Node node, ViperOp op) {
+        public static void UpdateGomNodeWithOp(this Node node, ViperOp op) {
 
             node.SetOperatorIdentifier(op.Identifier);
             node.SetOperatorDisplayName(op.DisplayName);
@@ -83,7 +82,7 @@ namespace ViperEngine.Serialization
         /// Builds the runtime graph. Nodes whose operator is not known to the context are dropped,
         /// along with every connection that touches them.
         /// </summary>
-        public static ViperGraph GomToViperGraph(GraphObjectModel g, IOperatorContext context) {
+        public static ViperGraph GomToViperGraph(this GraphObjectModel g, IOperatorContext context) {
 
             var nodeDict = new Dictionary<long, ViperNode>();
             foreach (KeyValuePair<long, Node> entry in g.Nodes) {

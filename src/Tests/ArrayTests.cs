@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.Sequences;
 using Microsoft.Xna.Framework;
 using NUnit.Framework;
-using ViperPrimitiveOps;
+using static ViperEngine.ViperPrimitiveOps;
 
 namespace ViperEngine.Tests
 {
@@ -22,12 +22,12 @@ namespace ViperEngine.Tests
             Assert.AreEqual(10, one[0]);
 
             // Each call returns a new array, so the result must be reassigned to one.
-            one = one.Append(11);
+            one = ArrayOps.Append(one, 11);
             Assert.AreEqual(2, one.Count);
             Assert.AreEqual(10, one[0]);
             Assert.AreEqual(11, one[1]);
 
-            one = one.Prepend(8);
+            one = ArrayOps.Prepend(one, 8);
             Assert.AreEqual(3, one.Count);
             Assert.AreEqual(8, one[0]);
             Assert.AreEqual(10, one[1]);
@@ -46,7 +46,7 @@ namespace ViperEngine.Tests
             Assert.AreEqual(5, one.Count);
             Assert.IsFalse(ImmutableArray.IsSorted(one));
 
-            one = one.Sort();
+            one = ArrayOps.Sort(one);
             Assert.IsTrue(ImmutableArray.IsSorted(one));
 
             // The test data holds no duplicates, so a strict increase is expected after sorting.
@@ -231,14 +231,14 @@ namespace ViperEngine.Tests
 
             // Assert initial status
             Assert.AreEqual(0, empty.Count);
-            Assert.That(empty.Array_Is_Empty());
+            Assert.That(ArrayOps.Array_Is_Empty(empty));
 
             // Arrange non-empty, and ensure that the default value for it is the same as the empty value per contract
             IArray<T> notEmpty = ImmutableArray.Create(initValue);
             // The default is expected to depend only on T, not on the contents, so the empty and
             // one-item arrays must agree.
-            Assert.AreEqual(empty.Array_Default(), notEmpty.Array_Default());
-            Assert.IsFalse(notEmpty.Array_Is_Empty());
+            Assert.AreEqual(ArrayOps.Array_Default(empty), ArrayOps.Array_Default(notEmpty));
+            Assert.IsFalse(ArrayOps.Array_Is_Empty(notEmpty));
         }
 
         [Test]
@@ -271,9 +271,9 @@ namespace ViperEngine.Tests
             
             // On an empty array, first, last and default are all expected to be default(T).
             IArray<T> emptyTArr = ImmutableArray.Create<T>();
-            T emptyFirstTArr = emptyTArr.First_or_Default();
-            T emptyDefTArr = emptyTArr.Array_Default();
-            T emptyLastTArr = emptyTArr.Last_or_Default();
+            T emptyFirstTArr = ArrayOps.First_or_Default(emptyTArr);
+            T emptyDefTArr = ArrayOps.Array_Default(emptyTArr);
+            T emptyLastTArr = ArrayOps.Last_or_Default(emptyTArr);
             var expFirstTArr = default(T);
             var expDefTArr = default(T);
             var expLastTArr = default(T);
@@ -284,9 +284,9 @@ namespace ViperEngine.Tests
 
             IArray<T> tArr = expectedFirsts.Select(mapFunc).ToIArray();
 
-            emptyFirstTArr = tArr.First_or_Default();
-            emptyDefTArr = tArr.Array_Default();
-            emptyLastTArr = tArr.Last_or_Default();
+            emptyFirstTArr = ArrayOps.First_or_Default(tArr);
+            emptyDefTArr = ArrayOps.Array_Default(tArr);
+            emptyLastTArr = ArrayOps.Last_or_Default(tArr);
             expFirstTArr = tArr[0];
             // Array_Default is default(T) even when the array has items; it does not return the
             // first item.
@@ -306,7 +306,7 @@ namespace ViperEngine.Tests
             // Expect that an empty array will return its own (empty) contents
             IArray<Vector3> emptyVec3 = ArrayOps.Empty_Array(Vector3.Zero);
             // Sorting an empty array is expected to give an empty result, not an error.
-            IArray<Vector3> result = emptyVec3.Sort_by_Key(keyFunc);
+            IArray<Vector3> result = ArrayOps.Sort_by_Key(emptyVec3, keyFunc);
 
             Assert.AreEqual(0, result.Count);
 
@@ -314,7 +314,7 @@ namespace ViperEngine.Tests
             var r = new Random(1234);
             // The seed keeps the data the same on every run. Large ints converted to float can
             // become equal, so the check allows equal neighbours.
-            result = Enumerable.Range(0, 500).Select(i => new Vector3(r.Next(), r.Next(), r.Next())).ToIArray().Sort_by_Key(keyFunc);
+            result = ArrayOps.Sort_by_Key(Enumerable.Range(0, 500).Select(i => new Vector3(r.Next(), r.Next(), r.Next())).ToIArray(), keyFunc);
 
             for (int i = 1; i < result.Count; i++)
                 Assert.LessOrEqual(result[i - 1].Z, result[i].Z);
@@ -328,7 +328,7 @@ namespace ViperEngine.Tests
             // Expect that an empty array will return no groups
             IArray<Vector3> emptyVec3 = ArrayOps.Empty_Array(Vector3.Zero);
             // Grouping an empty array is expected to give no groups.
-            IArray<Tuple<float, IArray<Vector3>>> result = emptyVec3.Group_by_Key(groupFunc);
+            IArray<Tuple<float, IArray<Vector3>>> result = ArrayOps.Group_by_Key(emptyVec3, groupFunc);
 
             Assert.AreEqual(0, result.Count);
 
@@ -338,7 +338,7 @@ namespace ViperEngine.Tests
 
             // Z is r.Next() % 20, so keys fall in 0..19. With 500 seeded samples all 20 keys
             // appear, which the group count check depends on.
-            result = Enumerable.Range(0, 500).Select(i => new Vector3(r.Next(), r.Next(), r.Next() % numGroups)).ToIArray().Group_by_Key(groupFunc);
+            result = ArrayOps.Group_by_Key(Enumerable.Range(0, 500).Select(i => new Vector3(r.Next(), r.Next(), r.Next() % numGroups)).ToIArray(), groupFunc);
 
             Assert.AreEqual(result.Count, numGroups);
             // The inner Assert reports a bad group. The lambda returns true so that All only

@@ -7,7 +7,7 @@ using ViperEngine.Util;
 using Microsoft.Xna.Framework;
 using System.Reflection;
 using Autodesk.Sequences;
-using ViperPrimitiveOps;
+using static ViperEngine.ViperPrimitiveOps;
 using System.Xml.Linq;
 using ViperEngine.Serialization;
 using System.Reflection.Emit;
@@ -111,7 +111,7 @@ namespace ViperEngine.Tests
                 var map = Node("Map", Input("any", "array"), Input("any", "fxn"));
                 var graph = new ViperGraph(map);
                 graph.ProcessGraphTransformations();
-                var gtr = new ViperGraphTypeResolver(graph, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(graph);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(2, NumGenericArgs(mi));
@@ -123,7 +123,7 @@ namespace ViperEngine.Tests
                 var flatten = Node("Map", Node("Flatten", Input("array", "xs")), Input("function1", "f"));
                 var graph = new ViperGraph(flatten);
                 graph.ProcessGraphTransformations();
-                var gtr = new ViperGraphTypeResolver(graph, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(graph);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(2, NumGenericArgs(mi));
@@ -135,7 +135,7 @@ namespace ViperEngine.Tests
                 var flatten = Node("Flatten", Node("Map", Input("array", "xs"), Input("function1", "f")));
                 var graph = new ViperGraph(flatten);
                 graph.ProcessGraphTransformations();
-                var gtr = new ViperGraphTypeResolver(graph, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(graph);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(2, NumGenericArgs(mi));
@@ -147,7 +147,7 @@ namespace ViperEngine.Tests
                 var zipTuple = Compound("ZipToTupleTest",
                                         Node("Combine", Input("any", "xs"), Input("any", "ys"),
                                              Fxn("Pair")));
-                var gtr = new ViperGraphTypeResolver(zipTuple.Graph, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(zipTuple.Graph);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(2, NumGenericArgs(mi));
@@ -160,7 +160,7 @@ namespace ViperEngine.Tests
                 var zn = Input("any", "zs");
                 var zipTuple = new ViperGraph(Node("ZipToTupleTest", zn, Node("Indices", zn)));
                 zipTuple.ProcessGraphTransformations();
-                var gtr = new ViperGraphTypeResolver(zipTuple, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(zipTuple);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(1, NumGenericArgs(mi));
@@ -172,7 +172,7 @@ namespace ViperEngine.Tests
                 var mapAt = new ViperGraph(Node("Map", Input("array", "indices"),
                                                         Fxn("At", Input("array", "values"))));
                 mapAt.ProcessGraphTransformations();
-                var gtr = new ViperGraphTypeResolver(mapAt, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(mapAt);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(1, NumGenericArgs(mi));
@@ -185,7 +185,7 @@ namespace ViperEngine.Tests
                                                    Input("array", "xs"),
                                                    Fxn("Pair", Input("any", "x"))));
                 mapPlus.ProcessGraphTransformations();
-                var gtr = new ViperGraphTypeResolver(mapPlus, emitVerboseMessages: false);
+                var gtr = new ViperGraphTypeResolver(mapPlus);
                 gtr.OutputDiagnostics();
                 var mi = gtr.GraphMethodInfo;
                 Assert.AreEqual(2, NumGenericArgs(mi));

@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.Sequences;
 using Microsoft.Xna.Framework;
 
-using ViperPrimitiveOps;
+using static ViperEngine.ViperPrimitiveOps;
 using ViperEngine.Util;
 
 namespace ViperEngine.Tests

@@ -3,11 +3,6 @@
 using System;
 using System.Linq;
 using Autodesk.Sequences;
-using Autodesk.Parsing;
-using Autodesk.Executing;
-using Autodesk.VisualProgramming;
-using Autodesk.LibraryOps;
-using Autodesk.VisualProgramming.Diagnostics;
 using NUnit.Framework;
 using ViperEngine.Util;
 

@@ -33,58 +33,58 @@ namespace ViperEngine.Util
 
         public DocGenerator()
         {
-            foreach (ViperOp op in ViperOp.GetAllOps())
+            foreach (ViperOp op in ViperContext.GlobalContext.GetAllOps().Values)
             {
                 if (!categoryToOperatorLookup.ContainsKey(op.Category))
                 {
                     categoryToOperatorLookup.Add(op.Category, new HashSet<string>());
                 }
-                categoryToOperatorLookup[op.Category].Add(op.Name);
+                categoryToOperatorLookup[op.Category].Add(op.Identifier);
 
                 foreach (ViperPort p in op.InputPorts)
                 {
                     // Types are keyed by their simple string, so two types with the same simple
                     // name merge into one type entry.
-                    var ts = Util.SimpleTypeString(p.Type);
+                    var ts = Util.TypeString(p.Type);
                     if (!typeToOperatorLookup.ContainsKey(ts))
                     {
                         typeToOperatorLookup.Add(ts, new HashSet<string>());
                     }
-                    typeToOperatorLookup[ts].Add(op.Name);
+                    typeToOperatorLookup[ts].Add(op.Identifier);
                 }
 
                 {
 
                     // The output type is indexed as well as the inputs, so an operator appears
                     // under every type it consumes or produces.
-                    var ts = Util.SimpleTypeString(op.OutputValuePort.Type);
+                    var ts = Util.TypeString(op.OutputValuePort.Type);
                     if (!typeToOperatorLookup.ContainsKey(ts))
                     {
                         typeToOperatorLookup.Add(ts, new HashSet<string>());
                     }
-                    typeToOperatorLookup[ts].Add(op.Name);
+                    typeToOperatorLookup[ts].Add(op.Identifier);
                 }
 
                 if (op is ViperCompound)
                 {
                     var c = op as ViperCompound;
-                    if (!compoundToOperatorLookup.ContainsKey(c.Name))
+                    if (!compoundToOperatorLookup.ContainsKey(c.Identifier))
                     {
-                        compoundToOperatorLookup.Add(c.Name, new HashSet<string>());
+                        compoundToOperatorLookup.Add(c.Identifier, new HashSet<string>());
                     }
-                    var h = compoundToOperatorLookup[c.Name];
+                    var h = compoundToOperatorLookup[c.Identifier];
 
                     // This builds both directions of the link at once: the compound lists the
                     // operators it uses, and each of those operators lists the compound.
                     foreach (var o in c.Graph.UsedOps)
                     {
-                        h.Add(o.Name);
+                        h.Add(o.Identifier);
 
-                        if (!operatorToCompoundLookup.ContainsKey(o.Name))
+                        if (!operatorToCompoundLookup.ContainsKey(o.Identifier))
                         {
-                            operatorToCompoundLookup.Add(o.Name, new HashSet<string>());
+                            operatorToCompoundLookup.Add(o.Identifier, new HashSet<string>());
                         }
-                        operatorToCompoundLookup[o.Name].Add(c.Name);
+                        operatorToCompoundLookup[o.Identifier].Add(c.Identifier);
                     }
                 }
             }
@@ -189,7 +189,7 @@ namespace ViperEngine.Util
 
         public DocGenerator TypeLink(Type type)
         {
-            return HyperLink(TypeUrl(type), Util.SimpleTypeString( type ) );
+            return HyperLink(TypeUrl(type), Util.TypeString( type ) );
         }
 
         public DocGenerator CompoundLink(string name)
@@ -237,7 +237,7 @@ namespace ViperEngine.Util
 
         public string TypeUrl( Type t )
         {
-            return TypeUrl(Util.SimpleTypeString(t));
+            return TypeUrl(Util.TypeString(t));
         }
 
         public string CompoundUrl( string name )
@@ -276,7 +276,7 @@ namespace ViperEngine.Util
 
         public DocGenerator SimpleSignature(ViperOp op)
         {
-            return Append(op.Name)
+            return Append(op.Identifier)
                 .Append("(")
                 .Append(string.Join(", ", op.InputPorts.Select(i => i.Name)))
                 .Append(")");
@@ -285,22 +285,22 @@ namespace ViperEngine.Util
         public DocGenerator LongSignature(ViperOp op)
         {
             return Append("(")
-                .Append(string.Join(", ", op.InputPorts.Select(i => Util.LongTypeName(i.Type))))
+                .Append(string.Join(", ", op.InputPorts.Select(i => Util.TypeStringDisplay(i.Type))))
                 .Append(")")
                 .Append(" -> ")
-                .Append(Util.LongTypeName(op.OutputValuePort.Type));
+                .Append(Util.TypeStringDisplay(op.OutputValuePort.Type));
         }
 
 
         public DocGenerator CompoundLinks(ViperOp op)
         {
-            if (!operatorToCompoundLookup.ContainsKey(op.Name))
+            if (!operatorToCompoundLookup.ContainsKey(op.Identifier))
             {
                 return this;
             }
             OpenTag("p", "doc_op_compounds");
             bool first = true;
-            foreach (var c in operatorToCompoundLookup[op.Name])
+            foreach (var c in operatorToCompoundLookup[op.Identifier])
             {
                 if (!first)
                 {
@@ -319,7 +319,7 @@ namespace ViperEngine.Util
 
         public bool IsDocumentedCompound(ViperOp op)
         {
-            return op is ViperCompound && compoundToOperatorLookup.ContainsKey(op.Name);
+            return op is ViperCompound && compoundToOperatorLookup.ContainsKey(op.Identifier);
         }
 
 
@@ -336,7 +336,7 @@ namespace ViperEngine.Util
             // The "doc_op_" prefix here must stay in step with OpUrl and with scrollToOperator in
             // the page header, or the links will miss.
             AppendLine("<hr></hr>");
-            Target("doc_op_" + op.Name);
+            Target("doc_op_" + op.Identifier);
             OpenTag("h3");
                 SimpleSignature(op);
             CloseTag().AppendLine();
@@ -362,7 +362,7 @@ namespace ViperEngine.Util
         {
             Target("doc_operator");
             Heading(2, "Operators");
-            foreach (ViperOp op in ViperOp.GetAllOps().OrderBy((op) => op.Name))
+            foreach (ViperOp op in ViperContext.GlobalContext.GetAllOps().Values.OrderBy((op) => op.Identifier))
             {
                 OpenTag("div", "doc_op");
                 GenerateOperatorDoc(op);
@@ -376,13 +376,13 @@ namespace ViperEngine.Util
         {
             // Names not found in the registry are skipped without error, which leaves gaps in the
             // list rather than broken links.
-            if (!ViperOp.HasOp(opName))
+            if (!ViperContext.GlobalContext.HasOp(opName))
             {
                 return this;
             }
             OpenTag("li", cls);
 
-            var op = ViperOp.GetOp(opName);
+            var op = ViperContext.GlobalContext.GetOp(opName);
             var label = OpUrl(opName);
             HyperLink(label, () => SimpleSignature( op ) );
 

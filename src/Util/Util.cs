@@ -250,12 +250,12 @@ namespace ViperEngine.Util
                 .MakeGenericType(args.ToArray());
         }
 
-        public static Type MethodInfoToFuncType(MethodInfo mi)
+        public static Type MethodInfoToFuncType(this MethodInfo mi)
         {
             return MakeFuncType(mi.ReturnType, mi.GetParameters().Select(p => p.ParameterType));
         }
 
-        public static MethodInfo GetNodesMethodInfoWithMapping(MethodInfo mi, ViperNode node)
+        public static MethodInfo GetNodesMethodInfoWithMapping(this MethodInfo mi, ViperNode node)
         {
             // Unmapped nodes keep the method unchanged.
             if (!node.IsMapped)
@@ -306,7 +306,7 @@ namespace ViperEngine.Util
             }
         }
 
-        public static IEnumerable<Type> GetGenericParameters(Type returnType, IEnumerable<Type> paramTypes)
+        public static IEnumerable<Type> GetGenericParameters(this Type returnType, IEnumerable<Type> paramTypes)
         {
             var genericTypeParameters = new Dictionary<string, Type>();
             GatherGenericParameters(returnType, genericTypeParameters);
@@ -315,12 +315,12 @@ namespace ViperEngine.Util
             return genericTypeParameters.Values;
         }
 
-        public static IEnumerable<Type> GetGenericParameters(Type t)
+        public static IEnumerable<Type> GetGenericParameters(this Type t)
         {
             return GetGenericParameters(t, new Type[0]);
         }
 
-        public static IEnumerable<Type> GetGenericParameters(MethodInfo mi)
+        public static IEnumerable<Type> GetGenericParameters(this MethodInfo mi)
         {
             return GetGenericParameters(mi.ReturnType, mi.GetParameters().Select(p => p.ParameterType));
         }
@@ -345,7 +345,7 @@ namespace ViperEngine.Util
         /// </summary>
         public static string GenericTypeString { get { return ViperServices.TypeRenamer.Rename("any"); } }
 
-        public static string TypeString(Type type)
+        public static string TypeString(this Type type)
         {
             // A bare type parameter shows as the renamed "any" rather than its own name.
             if (type.IsGenericParameter)
@@ -353,7 +353,7 @@ namespace ViperEngine.Util
             return TypeStringBase(type);
         }
 
-        public static string TypeStringDisplay(Type type)
+        public static string TypeStringDisplay(this Type type)
         {
             if (type.IsGenericParameter)
                 return GenericTypeString;
@@ -459,7 +459,7 @@ namespace ViperEngine.Util
             }
         }
 
-        public static bool AreTypesCompatible(Type src, Type dest)
+        public static bool AreTypesCompatible(this Type src, Type dest)
         {
             // Generic parameters can resolve themselves to anything
             if (src.IsGenericParameter || dest.IsGenericParameter)

@@ -5,11 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Autodesk.Sequences;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Graphics;
 using NUnit.Framework;
-using ViperEngine.Graph.GraphXML;
-using ViperEngine.Graph.GraphXML.Bindings;
 using ViperEngine.Serialization;
 using Label = System.Reflection.Emit.Label;
 
@@ -348,7 +344,7 @@ namespace ViperEngine.Util
 
 		public static ViperCompound CompoundLoad(string fileName)
 		{
-			return ViperCompound.Load<GraphXML>(new GraphXML(fileName), ViperContext.GlobalContext);
+			return ViperCompound.Load(new GraphXML(fileName), ViperContext.GlobalContext);
 		}
 
 		/// <summary>
