@@ -70,7 +70,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Viper package was not generated.
+        ///   Looks up a localized string similar to Viper package {0} was not generated: {1}.
         /// </summary>
         internal static string AssetZipPackagingForFileFailed {
             get {
@@ -97,7 +97,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Can&apos;t create a cache, buffer for connection point {0} would need capacity {1} and datatype {2}.
+        ///   Looks up a localized string similar to Can&apos;t create a cache, buffer for connection point would need capacity and datatype.
         /// </summary>
         internal static string CacheMustBeAtLeastOfDepth1 {
             get {
@@ -106,7 +106,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Cannot load compoundOps exists.
+        ///   Looks up a localized string similar to Cannot load compound {0}: Ops exists.
         /// </summary>
         internal static string CannotLoadCompoundOpsExists {
             get {
@@ -115,7 +115,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to A replacement type for {0} could not be found..
+        ///   Looks up a localized string similar to A replacement type for {0} could not be found in type set {1}..
         /// </summary>
         internal static string CantFindReplacementType {
             get {
@@ -133,7 +133,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Circular type reference detected..
+        ///   Looks up a localized string similar to Circular type reference detected at {0}..
         /// </summary>
         internal static string CircularTypeReference {
             get {
@@ -142,7 +142,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Compiling generic method {0}, with {1} explicit, {2} implicit type arguments..
+        ///   Looks up a localized string similar to Compiling generic method, with explicit, implicit type arguments..
         /// </summary>
         internal static string CompilingGenericMethod {
             get {
@@ -169,7 +169,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The compound {0} was replaced with a newly compiled one..
+        ///   Looks up a localized string similar to The compound {0} was replaced with a newly compiled one from {1} (guid {2}, version {3})..
         /// </summary>
         internal static string CompoundReplacedWithNewOne {
             get {
@@ -178,7 +178,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Compound {0} must be reference since it contains parameter nodes: {1} parameters which were not replaced..
+        ///   Looks up a localized string similar to Compound must be reference since it contains parameter nodes: parameters which were not replaced..
         /// </summary>
         internal static string CompoundsCannotContainParameters {
             get {
@@ -196,7 +196,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Compound with name {0} will be skipped and not registered in type system because it is a duplicate of an existing compound.
+        ///   Looks up a localized string similar to Compound with name {0} from {1} (guid {2}, version {3}) will be skipped and not registered in type system because it is a duplicate of an existing compound.
         /// </summary>
         internal static string CompoundWithDuplicateNameNotRegistered {
             get {
@@ -223,7 +223,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Developer Error: Compound file {0} contains a node {1} of type {2} which has been deprecated.
+        ///   Looks up a localized string similar to Developer Error: Compound file {1} of category {0} contains a node which has been deprecated.
         /// </summary>
         internal static string ContainsDeprecatedNodeMessage {
             get {
@@ -241,7 +241,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Implicit arguments could not be resolved in input {0}, type {3} is not child of the generic variable {4} of source node {1} type {2}..
+        ///   Looks up a localized string similar to Implicit arguments could not be resolved, type {1} is not child of the generic variable of source type {0}..
         /// </summary>
         internal static string CouldNotResolveSourceWithTarget {
             get {
@@ -250,7 +250,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to create compound.
+        ///   Looks up a localized string similar to Failed to create compound {0}.
         /// </summary>
         internal static string CreateCompoundFailed {
             get {
@@ -268,7 +268,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Developer Error: Compound file {0} has been deprecated.
+        ///   Looks up a localized string similar to Developer Error: Compound file {1} of category {0} has been deprecated: {2}.
         /// </summary>
         internal static string DeprecatedCompoundMessage {
             get {
@@ -277,7 +277,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Developer Error: Node of type {0} has been deprecated.
+        ///   Looks up a localized string similar to Developer Error: Node of type {1} in category {0} has been deprecated: {2}.
         /// </summary>
         internal static string DeprecatedNodeMessage {
             get {
@@ -295,7 +295,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Could not convert connection at index {0} because of exception {1}..
+        ///   Looks up a localized string similar to Could not convert connection because of exception {0}..
         /// </summary>
         internal static string DeserializingConnectionError {
             get {
@@ -304,7 +304,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Could not convert node at index {0} because of exception {1}..
+        ///   Looks up a localized string similar to Could not convert node because of exception {0}..
         /// </summary>
         internal static string DeserializingNodeError {
             get {
@@ -313,7 +313,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Destination port {0} of node {1} not found..
+        ///   Looks up a localized string similar to Destination port {0} not found..
         /// </summary>
         internal static string DestinationPortInvalid {
             get {
@@ -340,7 +340,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Duplicated input name: {0} will not be available in graph {1}..
+        ///   Looks up a localized string similar to Duplicated input name: {0} will not be available in graph..
         /// </summary>
         internal static string DuplicatedInputName {
             get {
@@ -349,7 +349,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Error deleting an existing file..
+        ///   Looks up a localized string similar to Error deleting an existing file {0}: {1}..
         /// </summary>
         internal static string ErrorDeletingExistingFile {
             get {
@@ -358,7 +358,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Resolving types where the first type was not generic or the instance were were resolving with was not generic..
+        ///   Looks up a localized string similar to Resolving types where the first type {0} was not generic or the instance were were resolving with was not generic..
         /// </summary>
         internal static string ExpectedGenericParameter {
             get {
@@ -376,7 +376,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Expected node element, but instead found node {0} with type {1}..
+        ///   Looks up a localized string similar to Expected node element, but instead found another element..
         /// </summary>
         internal static string ExpectedNodeElement {
             get {
@@ -403,7 +403,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to extract the zip file contents to {0}.
+        ///   Looks up a localized string similar to Failed to extract the zip file contents of {0}: {1}.
         /// </summary>
         internal static string FailedToExtractAssetZip {
             get {
@@ -412,7 +412,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to extract compounds from package..
+        ///   Looks up a localized string similar to Failed to extract compounds from package {0}: {1}..
         /// </summary>
         internal static string FailedToExtractCompoundsFromPackage {
             get {
@@ -421,7 +421,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to extract viper tool information because {0}.
+        ///   Looks up a localized string similar to Failed to extract viper tool information from {0} because {1}.
         /// </summary>
         internal static string FailedToExtractViperToolInfo {
             get {
@@ -430,7 +430,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to install a viper package {0}.
+        ///   Looks up a localized string similar to Failed to install a viper package {0}: {1}.
         /// </summary>
         internal static string FailedToInstallPackage {
             get {
@@ -448,7 +448,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to load graph information for {0}..
+        ///   Looks up a localized string similar to Failed to load graph information..
         /// </summary>
         internal static string FailedToLoadGraphInfo {
             get {
@@ -457,7 +457,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to load compound file with name {0}{1}.
+        ///   Looks up a localized string similar to Failed to load compound file without name.
         /// </summary>
         internal static string FailedToLoadGraphNameNotFound {
             get {
@@ -466,7 +466,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to load the package {0}..
+        ///   Looks up a localized string similar to Failed to load the package {0}: {1}..
         /// </summary>
         internal static string FailedToLoadPackage {
             get {
@@ -475,7 +475,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to save the tool compile log to {0}..
+        ///   Looks up a localized string similar to Failed to save the tool compile log to {0}: {1}..
         /// </summary>
         internal static string FailedToSaveToolDebugFile {
             get {
@@ -493,7 +493,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Currently, type arguments with generic parameters are not supported..
+        ///   Looks up a localized string similar to Currently, type arguments with generic parameters are not supported: {0}..
         /// </summary>
         internal static string GenericParametersInTypeArguments {
             get {
@@ -529,7 +529,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Incompatible number of type arguments..
+        ///   Looks up a localized string similar to Incompatible number of type arguments: {0} and {1}..
         /// </summary>
         internal static string IncompatibleNumberOfTypeArguments {
             get {
@@ -547,7 +547,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Operation {0} expected {1} inputs, had {2} inputs..
+        ///   Looks up a localized string similar to Operation expected {1} inputs, had {0} inputs..
         /// </summary>
         internal static string IncorrectNumberOfInputs {
             get {
@@ -556,7 +556,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid destination package file..
+        ///   Looks up a localized string similar to Invalid destination package file {0}..
         /// </summary>
         internal static string InvalidDestinationPackageFile {
             get {
@@ -565,7 +565,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid file extension when trying to load the graph {0}. Expected extension &quot;{1}&quot;, but found extension &quot;{2}&quot;..
+        ///   Looks up a localized string similar to Invalid file extension when trying to load the graph, found extension &quot;{0}&quot;..
         /// </summary>
         internal static string InvalidFileExtension {
             get {
@@ -574,7 +574,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Paremeter {0} does not match any input in the graph..
+        ///   Looks up a localized string similar to Paremeter does not match any input in the graph..
         /// </summary>
         internal static string InvalidGraphIdentifierCompound {
             get {
@@ -583,7 +583,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Tool parameter {0} does not match any input in the tool..
+        ///   Looks up a localized string similar to Tool parameter does not match any input in the tool..
         /// </summary>
         internal static string InvalidGraphIdentifierTool {
             get {
@@ -592,7 +592,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid package..
+        ///   Looks up a localized string similar to Invalid package {0}..
         /// </summary>
         internal static string InvalidPackage {
             get {
@@ -601,7 +601,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid package file..
+        ///   Looks up a localized string similar to Invalid package file {0}..
         /// </summary>
         internal static string InvalidPackageFile {
             get {
@@ -610,7 +610,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid string format for singles array input value. Output {0}. Value {1}..
+        ///   Looks up a localized string similar to Invalid string format for singles array input value..
         /// </summary>
         internal static string InvalidSinglesArrayFormat {
             get {
@@ -619,7 +619,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid string format for string input value. Output {0}. Value {1}..
+        ///   Looks up a localized string similar to Invalid string format for string input value..
         /// </summary>
         internal static string InvalidStringFormat {
             get {
@@ -628,7 +628,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid vector format when trying to parse string input value to vector. Output {0}. Value {1}..
+        ///   Looks up a localized string similar to Invalid vector format when trying to parse string input value to vector..
         /// </summary>
         internal static string InvalidVectorFormat {
             get {
@@ -655,7 +655,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Method contains some generic parameters..
+        ///   Looks up a localized string similar to Method {0} contains some generic parameters..
         /// </summary>
         internal static string MethodContainsGenericParameters {
             get {
@@ -664,7 +664,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Could not infer the method for operation type {0} node {1} because of arguments {2}..
+        ///   Looks up a localized string similar to Could not infer the method for node {0} because of arguments {1}..
         /// </summary>
         internal static string MethodInferenceFailedForNodeWithArguments {
             get {
@@ -727,7 +727,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Class {0} has multiple category attributes for type..
+        ///   Looks up a localized string similar to Class has multiple category attributes for type..
         /// </summary>
         internal static string MultipleCategoryAttributesForType {
             get {
@@ -736,7 +736,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Class {0} has multiple deprecation attributes for method..
+        ///   Looks up a localized string similar to Class has multiple deprecation attributes for method..
         /// </summary>
         internal static string MultipleDeprecationAttributesForMethod {
             get {
@@ -745,7 +745,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Class {0} has multiple description attributes for method {1}.
+        ///   Looks up a localized string similar to Class has multiple description attributes for method.
         /// </summary>
         internal static string MultipleDescriptionAttributesForMethod {
             get {
@@ -763,7 +763,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No best type found. Both source and destination port are missing types..
+        ///   Looks up a localized string similar to No best type found for {0} in type set {1}. Both source and destination port are missing types..
         /// </summary>
         internal static string NoBestType {
             get {
@@ -772,7 +772,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to find existing cache buffer for connection {0}..
+        ///   Looks up a localized string similar to Unable to find existing cache buffer for connection..
         /// </summary>
         internal static string NoCacheBufferFound {
             get {
@@ -781,7 +781,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No computed function available. {0}.
+        ///   Looks up a localized string similar to No computed function available..
         /// </summary>
         internal static string NoComputedFunctionAvailable {
             get {
@@ -790,7 +790,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Node: {0} contains cyclical reference to itself..
+        ///   Looks up a localized string similar to Node: {0} contains cyclical reference to itself through {1}..
         /// </summary>
         internal static string NodeContainsCyclicalReference {
             get {
@@ -808,7 +808,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No node found in the shared symbol dictionary identified by {0}..
+        ///   Looks up a localized string similar to No node found in the shared symbol dictionary..
         /// </summary>
         internal static string NodeNotInDictionary {
             get {
@@ -826,7 +826,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No final type.
+        ///   Looks up a localized string similar to No final type for {0}.
         /// </summary>
         internal static string NoFinalType {
             get {
@@ -835,7 +835,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to All non-compound nodes in a composite graph should be represented as parameter nodes. Node {0} is not a parameter..
+        ///   Looks up a localized string similar to All non-compound nodes in a composite graph should be represented as parameter nodes. Node is not a parameter..
         /// </summary>
         internal static string NonCompoundInputNodesMustBeParameters {
             get {
@@ -862,7 +862,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Graph {0} is not a procedural content graph..
+        ///   Looks up a localized string similar to Graph is not a procedural content graph..
         /// </summary>
         internal static string NotProceduralContentGraph {
             get {
@@ -871,7 +871,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to No type resolution found..
+        ///   Looks up a localized string similar to No type resolution found for {0}..
         /// </summary>
         internal static string NoTypeResolutionFound {
             get {
@@ -889,7 +889,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Number of parameters and input ports in compound node {0} of graph {1} do not match. Parameters: ({2}).
+        ///   Looks up a localized string similar to Number of parameters and input ports in compound node do not match.
         /// </summary>
         internal static string NumberOfParametersAndInputPortsDoNotMatch {
             get {
@@ -898,7 +898,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Resolving types where only the first type was generic..
+        ///   Looks up a localized string similar to Resolving types where only the first type ({0}) was generic, not the second ({1})..
         /// </summary>
         internal static string OnlyFirstTypeGeneric {
             get {
@@ -907,7 +907,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Resolving types where only the second type was generic..
+        ///   Looks up a localized string similar to Resolving types where only the second type ({0}) was generic, not the first ({1})..
         /// </summary>
         internal static string OnlySecondTypeGeneric {
             get {
@@ -916,7 +916,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Can&apos;t find an operator for connection point {0} with connection point type {1}.
+        ///   Looks up a localized string similar to Can&apos;t find an operator named {0}.
         /// </summary>
         internal static string OperatorNotFound {
             get {
@@ -925,7 +925,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Operator parameter cannot be null: data value is null..
+        ///   Looks up a localized string similar to Operator parameter {1} at position {0} of {2} cannot be null: data value is null..
         /// </summary>
         internal static string OperatorParameterCannotBeNull {
             get {
@@ -934,7 +934,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Operator parameter is invalid: expected ComputedDataValue as parameter.
+        ///   Looks up a localized string similar to Operator parameter {1} at position {0} of {2} is invalid: expected ComputedDataValue as parameter.
         /// </summary>
         internal static string OperatorParameterInvalid {
             get {
@@ -943,7 +943,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Parameter {0} not already associated with parameter object {1} and stored in lookup table..
+        ///   Looks up a localized string similar to Parameter not already associated with parameter object and stored in lookup table..
         /// </summary>
         internal static string ParameterNotAlreadyAssociatedWithParameterAndStoredInLookupTable {
             get {
@@ -979,7 +979,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Source argument count mismatched.
+        ///   Looks up a localized string similar to Source argument count mismatched between {0} and {1}.
         /// </summary>
         internal static string SourceArgCountMismatched {
             get {
@@ -988,7 +988,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Input package and output package file are the same..
+        ///   Looks up a localized string similar to Input package {0} and output package file {1} are the same..
         /// </summary>
         internal static string SourceDestinationPackageAreTheSame {
             get {
@@ -1006,7 +1006,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Source port {0} of node {1} not found..
+        ///   Looks up a localized string similar to Source port {0} not found..
         /// </summary>
         internal static string SourcePortInvalid {
             get {
@@ -1024,7 +1024,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Too many arguments supplied to computing action of action type with arg length {0}. Computing can only be performed with arg length 5 or less..
+        ///   Looks up a localized string similar to Too many arguments supplied to computing action of action type. Computing can only be performed with arg length 5 or less..
         /// </summary>
         internal static string TooManyArgumentsToComputeActionType {
             get {
@@ -1033,7 +1033,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Too many arguments supplied to computing function type with arg length {0}. Computing can only be performed with arg length 5 or less..
+        ///   Looks up a localized string similar to Too many arguments supplied to computing function type. Computing can only be performed with arg length 5 or less..
         /// </summary>
         internal static string TooManyArgumentsToComputeFunctionType {
             get {
@@ -1042,7 +1042,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Not allowed more than 2147483647 (int32 max value) input parameters..
+        ///   Looks up a localized string similar to Not allowed more than {0} input parameters..
         /// </summary>
         internal static string TooManyInputParameters {
             get {
@@ -1051,7 +1051,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Specified type definition does not match type definition..
+        ///   Looks up a localized string similar to Specified type definition {0} does not match type definition {1}..
         /// </summary>
         internal static string TypeDefinitionDoesNotMatch {
             get {
@@ -1060,7 +1060,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Type resolver failed at node: {0}.
+        ///   Looks up a localized string similar to Type resolver failed at node: {0}. {1}.
         /// </summary>
         internal static string TypeResolverFailedAtNode {
             get {
@@ -1078,7 +1078,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Type variable {0} is already resolved to {1} and cannot be resolved against {2}..
+        ///   Looks up a localized string similar to Type variable {0} is already resolved to {2} and cannot be resolved against {1}..
         /// </summary>
         internal static string TypeVariableAlreadyResolved {
             get {
@@ -1087,7 +1087,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to create compound..
+        ///   Looks up a localized string similar to Unable to create compound {0}: {1}..
         /// </summary>
         internal static string UnableToCreateCompound {
             get {
@@ -1105,7 +1105,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unhandled expression: &lt;{0}&gt; unrecognized viper-expression-heading &lt;{1}&gt;..
+        ///   Looks up a localized string similar to Unhandled expression: &lt;{0}&gt;, unrecognized viper-expression-heading..
         /// </summary>
         internal static string UnhandledExpression {
             get {
@@ -1114,7 +1114,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Error occurred during unification..
+        ///   Looks up a localized string similar to Error occurred during unification of {0} and {1}: {2}..
         /// </summary>
         internal static string UnificationErrorDuringUnification {
             get {
@@ -1123,7 +1123,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unhandled expression type: {0}. Unable to unify {0} with {1}; note that only lists, variables, and constants can be unified..
+        ///   Looks up a localized string similar to Unhandled expression type. Unable to unify; note that only lists, variables, and constants can be unified..
         /// </summary>
         internal static string UnificationErrorOnlyListsVariablesConstantsCanBeUnified {
             get {
@@ -1177,7 +1177,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Cannot read this MCG file, this MCG file is unsupported..
+        ///   Looks up a localized string similar to Cannot read this MCG file, this MCG file version {1} is unsupported (expected {0})..
         /// </summary>
         internal static string UnsupportedMCGFileVersion {
             get {
@@ -1195,7 +1195,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Viper compiler error. Operation Status: {0}. Source: {1}..
+        ///   Looks up a localized string similar to Viper compiler error. Source: {0}.
         /// </summary>
         internal static string ViperCompilerError {
             get {
@@ -1204,7 +1204,7 @@ namespace ViperEngine.Resources
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Type Error: Viper is a strongly typed language which infers the types of the visual inputs and outputs entered by the graph author. Typically, type errors are caused by attempting to connect ports with incompatible types. Currently, these errors are thrown as high level exceptions describing the type issue that occurred without providing any contextual clues around the location of the issue.
+        ///   Looks up a localized string similar to Type Error in node {0}: Viper is a strongly typed language which infers the types of the visual inputs and outputs entered by the graph author. Typically, type errors are caused by attempting to connect ports with incompatible types. Currently, these errors are thrown as high level exceptions describing the type issue that occurred without providing any contextual clues around the location of the issue.
         ///
         ///This is a known limitation, and a solution to provide better error message reporting is planned for a future release.
         ///
