@@ -64,7 +64,7 @@ namespace ViperEngine
                     category = Graph.Category;
                 }
 
-                if (category == "")
+                if (string.IsNullOrEmpty(category))
                 {
                     category = "Compounds"; // Default
                 }

@@ -93,6 +93,7 @@ namespace ViperEngine
             this.Description = "";
             this.Deprecated = false;
             this.DeprecationMessage = "";
+            this.Category = method.DeclaringType?.Name;
 
             var attributes = method.GetCustomAttributes( typeof( DescriptionAttribute ), true );
             // Attributes are looked up with inherit set; more than one description is rejected
