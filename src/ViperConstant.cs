@@ -129,8 +129,7 @@ namespace ViperEngine
             var val = op.GetConstant();
             if (val is float singleValue)
             {
-                // Floats always carry a decimal point so they parse back as floats and not as
-                // ints.
+                // Floats are written so that they parse back as floats and not as ints.
                 return FloatToString(singleValue);
             }
             else if (val is string s)
@@ -208,8 +207,9 @@ namespace ViperEngine
         {
             // "R" round-trips the float exactly; 1f gives "1", which becomes "1.0".
             var strNumber = f.ToString("R", NumberFormatInfo.InvariantInfo);
-            // Exponent forms such as "1E+20" have no "." and also get ".0" appended.
-            if (!strNumber.Contains(".")) {
+            // Only a text that would read back as an integer gets ".0"; exponent forms such as
+            // "1E+20", NaN and the infinities already read back as floats.
+            if (int.TryParse(strNumber, out _)) {
                 strNumber += ".0";
             }
             return strNumber;

@@ -249,9 +249,9 @@ namespace ViperEngine
                 GraphXML xml = new GraphXML(filename);
                 // Parse the xml into the gom
                 GomSerialization.LoadGraphObjectModelFromXElement(gom, xml, context);
-                // Because this replaces only the local reference with the clone, feedback errors
-                // are counted below but never reach the caller's model.
-                gom = RequestGraphFeedback(gom);
+                // The feedback types the caller's model and logs its errors there, beside those
+                // logged while parsing.
+                UpdateGomFromViperGraph(gom, gom.GomToViperGraph(ViperContext.GlobalContext));
             }
             catch (Exception e)
             {
