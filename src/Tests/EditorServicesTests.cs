@@ -33,5 +33,27 @@ namespace ViperEngine.Tests
             Assert.IsFalse(ViperServices.LoadGraphWithContext(SaveCompound("UntypedForEditor", Node("Add", 1, "text")), gom, ViperContext.GlobalContext));
             Assert.IsNotEmpty(gom.GetErrorList());
         }
+
+        [Test]
+        public void GraphInfoFeedbackAndNewNodes()
+        {
+            var file = SaveCompound("InfoForEditor", Node("Add", 1.5f, 2f));
+            var info = new GraphObjectModel();
+            Assert.IsTrue(ViperServices.LoadGraphInfoFromFile(file, info));
+            Assert.AreEqual("InfoForEditor", info.GetGraphIdentifier());
+
+            var gom = new GraphObjectModel();
+            GomSerialization.LoadGraphObjectModelFromXElement(gom, new GraphXML(file), ViperContext.GlobalContext);
+            var typed = ViperServices.RequestGraphFeedback(gom);
+            var add = typed.Nodes.Values.Single(n => n.GetOperatorIdentifier() == "Add");
+            Assert.AreEqual("Single", add.GetSlot(2).GetOutputSocket().GetDataType());
+
+            var node = new Node();
+            Assert.IsTrue(ViperServices.UpdateGomNodeWithOp(node, "Add"));
+            Assert.AreEqual(4, node.GetSlotCount());
+            Assert.IsTrue(node.GetSlot(1).HasInputSocket());
+            Assert.AreEqual(Slot.SlotCategories.Function, node.GetSlot(3).GetSlotCategory());
+            Assert.IsFalse(ViperServices.UpdateGomNodeWithOp(new Node(), "NoSuchOp"));
+        }
     }
 }
