@@ -848,12 +848,16 @@ namespace ViperEngine
                 compiledLambda = (LambdaExpression)debugInfo.AddDebugInfo(compiledLambda);
             }
 
-            // compile into the method with pdb debug information, where the runtime can make a
-            // pdb generator (Mono cannot)
-            DebugInfoGenerator pdbGenerator = null;
-            try { pdbGenerator = DebugInfoGenerator.CreatePdbGenerator(); } catch (PlatformNotSupportedException) { }
-            if (pdbGenerator != null) compiledLambda.CompileToMethod(method, pdbGenerator);
-            else compiledLambda.CompileToMethod(method);
+            // compile into the method with pdb debug information
+            try
+            {
+                compiledLambda.CompileToMethod(method, DebugInfoGenerator.CreatePdbGenerator());
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // The runtime cannot make a pdb generator (Mono): compile without one.
+                compiledLambda.CompileToMethod(method);
+            }
 
             // A MethodBuilder cannot be invoked. The runnable method is read from the type created
             // after CompileToMethod has emitted the body.
