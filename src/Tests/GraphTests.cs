@@ -831,6 +831,14 @@ namespace ViperEngine.Tests
         }
 
         [Test]
+        public void SaveAndCompileCompoundLeavesTheGivenCompoundUnprocessed()
+        {
+            var cmpd = Compound("SavedAndReloaded_Test", Node("Add", Input("Int32", "a"), 3));
+            Assert.AreEqual(7, SaveAndCompileCompound(cmpd).DynamicInvoke(new InstanceState(), 4));
+            Assert.IsFalse(cmpd.Graph.GraphHasBeenProcessed());
+        }
+
+        [Test]
         public void TestCompoundsCantOverrideOperators()
         {
             ViperNode intInput = Node("Output: compound", Constant("10"));
@@ -842,10 +850,13 @@ namespace ViperEngine.Tests
             try
             {
                 ViperContext.GlobalContext.RegisterOp(addCompoundGraph);
-                // Assert.Fail throws an assertion exception, which the catch below also swallows.
-                // This test therefore only fails if registration and Assert.Fail both return
-                // without throwing.
                 Assert.Fail("Was able to load a compound and override an operator");
+            }
+            catch (AssertionException)
+            {
+                // Assert.Fail's own exception is passed on, so a registration that succeeds fails
+                // the test.
+                throw;
             }
             catch (Exception)
             {

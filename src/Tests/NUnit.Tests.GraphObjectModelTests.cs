@@ -228,7 +228,7 @@ namespace ViperEngine.Tests
 
             GraphObjectModel newGom = new GraphObjectModel();
             GomSerialization.LoadGraphObjectModelFromXElement(newGom, new GraphXML(tmpFile), ViperContext.GlobalContext);
-            Assert.IsTrue(gom.GetErrorCount() == 0);
+            Assert.IsTrue(newGom.GetErrorCount() == 0);
 
             CompareGoms(gom, newGom);
             #endregion
@@ -361,6 +361,7 @@ namespace ViperEngine.Tests
                 curGroupNode.GetBackgroundColor(out r, out g, out b, out a);
                 int rn, gn, bn, an;
                 newGroupNode.GetBackgroundColor(out rn, out gn, out bn, out an);
+                Assert.AreEqual(r, rn);
                 Assert.AreEqual(g, gn);
                 Assert.AreEqual(b, bn);
                 Assert.AreEqual(a, an);

@@ -43,9 +43,12 @@ namespace ViperEngine.Tests
 
         public static bool CompareIArray<T>(IArray<IArray<T>> expected, IArray<IArray<T>> actual)
         {
-            // Only the outer counts are checked before both sides are flattened and compared.
+            // The outer and inner counts are checked before both sides are flattened and compared.
             if (expected.Count != actual.Count)
                 return false;
+            for (int i = 0; i < expected.Count; i++)
+                if (expected[i].Count != actual[i].Count)
+                    return false;
             return CompareIArray<T>(ImmutableArray.Flatten<T>(expected), ImmutableArray.Flatten<T>(actual));
         }
 

@@ -4,6 +4,7 @@ using NUnit.Framework;
 using Autodesk.Sequences;
 using System;
 using System.Reflection;
+using System.Collections.Generic;
 using ViperEngine.Tests;
 using ViperEngine.Util;
 using static ViperEngine.Tests.TestOps;
@@ -416,6 +417,33 @@ namespace ViperEngine.Tests {
 			// Two array inputs feed this compound, but exactly one generic parameter is expected,
 			// so the resolver must not give each array input its own.
 			Assert.IsTrue(compoundMI.GetGenericParameters().ToArray().Count() == 1);
+		}
+
+		[Test]
+		public void UnifierBindsARepeatedVariableOnce() {
+			var x = new Unifier.Variable("X", null);
+			var one = new Unifier.Constant("1", 1);
+			var bindings = Unifier.Unify(new Unifier.List(new Unifier.Element[] { x, one }), new Unifier.List(new Unifier.Element[] { x, x }));
+			Assert.AreSame(one, bindings["X"]);
+
+			var resolved = (Unifier.List)Unifier.ResolveVariables(bindings, new Unifier.List(new Unifier.Element[] { x, x }), new HashSet<Unifier.Variable>());
+			Assert.IsTrue(resolved.Elements.All(e => e == one));
+		}
+
+		[Test]
+		public void GenericSignaturesRebuildFromBindings() {
+			var graph = new ViperGraph(Node("Unit"));
+			graph.ProcessGraphTransformations();
+			var unit = graph.RootNode;
+			var unitDefinition = unit.MethodInfoRawOperator.GetGenericMethodDefinition();
+			var unifier = new TypeUnifier();
+			unifier.UnifyMethod(unit, unitDefinition, typeof(int));
+			Assert.AreEqual(typeof(IArray<int>), unifier.ResolveGenerics(unitDefinition.ReturnType));
+			Assert.AreEqual(typeof(int), unifier.ResolveGenerics(unitDefinition.GetGenericArguments()[0]));
+
+			var unitOfFloat = unitDefinition.MakeGenericMethod(typeof(float));
+			Assert.AreEqual(typeof(IArray<int>), Util.Util.BuildConcreteMethod(unitOfFloat, new[] { typeof(int) }).ReturnType);
+			Assert.AreEqual(typeof(Action), Util.Util.MakeFuncType(typeof(void)));
 		}
 	}
 }

@@ -148,8 +148,8 @@ namespace ViperEngine.Util
 				for (int i = 0; i < genericArgs.Length; ++i)
 				{
 					Type t = genericArgs[i];
-					string name = typesToNames[t];
-					if (bindings.ContainsKey(name))
+					// A parameter that appears in no parameter nor the return type has no name.
+					if (typesToNames.TryGetValue(t, out string name) && bindings.ContainsKey(name))
 					{
 						Type type = UnifierElementToType(bindings[name]);
 						resultTypes.Add(type);
@@ -176,34 +176,26 @@ namespace ViperEngine.Util
 		/// </summary>
 		public Type ResolveGenerics(Type t)
 		{
-			if (t.IsGenericType)
+			if (t.IsGenericParameter)
 			{
-				// Existing type arguments are discarded and resolved again from the bindings.
-				t = t.GetGenericTypeDefinition();
+				// A bare parameter is resolved from its own binding.
+				string name = typesToNames[t];
+				return bindings.ContainsKey(name) ? UnifierElementToType(bindings[name]) : t;
 			}
-			if (!t.IsGenericTypeDefinition)
+			if (!t.IsGenericType)
 			{
 				return t;
 			}
 
+			// The type's own arguments are resolved, so IArray<T> on a method's T finds T's binding.
 			List<Type> resultTypes = new List<Type>();
 			var genericArgs = t.GetGenericArguments();
 			for (int i = 0; i < genericArgs.Length; ++i)
 			{
-				Type genericArg = genericArgs[i];
-				string name = typesToNames[genericArg];
-				if (bindings.ContainsKey(name))
-				{
-					Type type = UnifierElementToType(bindings[name]);
-					resultTypes.Add(type);
-				}
-				else
-				{
-					resultTypes.Add(genericArg);
-				}
+				resultTypes.Add(ResolveGenerics(genericArgs[i]));
 			}
 
-			return t.MakeGenericType(resultTypes.ToArray());
+			return t.GetGenericTypeDefinition().MakeGenericType(resultTypes.ToArray());
 		}
 	}
 }

@@ -127,8 +127,8 @@ namespace ViperEngine.Util
 
       if (e is Variable v)
       {
-        // A variable already met during this resolution is returned unresolved, so a chain such as
-        // A→B→A ends.
+        // A variable already met on this path of the resolution is returned unresolved, so a chain
+        // such as A→B→A ends.
         if (visited.Contains(v)) return v;
 
         visited.Add(v);
@@ -138,7 +138,7 @@ namespace ViperEngine.Util
 
       if (e is List l)
       {
-        return new List(l.Elements.Select(x => ResolveVariables(d, x, visited)));
+        return new List(l.Elements.Select(x => ResolveVariables(d, x, new HashSet<Variable>(visited))));
       }
 
       throw new Exception(Resource.UnrecognizedElementType);
@@ -177,6 +177,9 @@ namespace ViperEngine.Util
       if (e1 is Variable)
       {
         var v = (Variable) e1;
+
+        // A variable already equals itself, and binding it to itself would block its real binding.
+        if (e2 is Variable w && w.Name == v.Name) return new ();
 
         // Occurs check, including nested lists. Binding X to (1 X) would describe an infinite
         // term.

@@ -241,7 +241,7 @@ namespace ViperEngine.Util
             var args = paramTypes.ToList();
             // A void return adds no type argument, so the parameters alone pick the Action arity.
             if (returnType == typeof(void))
-                return GetActionTypeFromArgCount(args.Count)
+                return args.Count == 0 ? typeof(Action) : GetActionTypeFromArgCount(args.Count)
                           .MakeGenericType(args.ToArray());
             // Func takes TResult last. For example, (int, string) -> double becomes
             // Func<int,string,double>, picked by args.Count - 1 = 2.
@@ -494,8 +494,9 @@ namespace ViperEngine.Util
             if (!mi.IsGenericMethod)
                 return mi;
 
-            var typeParameters = mi.GetGenericArguments();
-            var paramTypes = mi.GetParameters();
+            // Read from the definition, so a closed method is closed again from the given types.
+            var typeParameters = mi.GetGenericMethodDefinition().GetGenericArguments();
+            var paramTypes = mi.GetGenericMethodDefinition().GetParameters();
             if (argTypes.Length != paramTypes.Length)
                 throw new Exception(string.Format(Resource.MismatchedNumberOfArguments, argTypes.Length, paramTypes.Length));
             if (typeParameters.Length == 0)

@@ -252,10 +252,10 @@ namespace ViperEngine.Util
 			ViperContext.GlobalContext.RegisterOp(cmpdLoaded);
 			Assert.IsNotNull(cmpdLoaded);
 			
-			var graph = cmpd.Graph;
+			var graph = cmpdLoaded.Graph;
 			Assert.IsNotNull(graph);
-			// This must come after the save, because ViperGraphToXElement refuses a processed
-			// graph.
+			// The loaded graph is compiled, so the given compound stays unprocessed and a fault in
+			// saving or loading shows in the result.
 			graph.ProcessGraphTransformations();
 			
 			// Compile a MethodInfo from the saved file
@@ -316,10 +316,8 @@ namespace ViperEngine.Util
 
 		public void TestNode(ViperNode node, Vector3 expected)
 		{
-			// float.Epsilon is the smallest positive float, so this tolerates almost no
-			// difference. An offset of 1e-6 on one axis gives a squared distance of 1e-12 and
-			// fails.
-			TestNode<Vector3>(node, x => Vector3.DistanceSquared(x, expected) <= float.Epsilon);
+			// This tolerates ordinary float rounding: the squared distance may be up to 1e-6.
+			TestNode<Vector3>(node, x => Vector3.DistanceSquared(x, expected) <= 1e-6f);
 		}
 
 		public void TestNode<T>(ViperNode node, T[] expected)
