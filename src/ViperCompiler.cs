@@ -240,9 +240,9 @@ namespace ViperEngine
                 _parameters.Add(param);
 
                 // Mapping the function argument to the new parameter lets unconnected inputs
-                // inside the nested lambda resolve through FindConnectionPointExpression. Add
-                // throws if the outer scope already mapped the same connection point.
-                _connectionPoints.Add(args[i], param);
+                // inside the nested lambda resolve through FindConnectionPointExpression. It
+                // replaces any mapping of the same connection point in the outer scope.
+                _connectionPoints[args[i]] = param;
             }
         }
 
@@ -783,6 +783,7 @@ namespace ViperEngine
             // expand the compounds, compile the expression
             graph.ProcessGraphTransformations();
             var expanded = graph.ExpandCompounds();
+            SetupFunctionFreeNodes(expanded.NodeTree.ToArray());
             var compiler = new ViperCompiler(expanded);
             var compiledLambda = compiler.CompileToLambdaExpression();
 

@@ -57,8 +57,8 @@ namespace ViperEngine
         ViperDebugInfo Append(string s, params object[] args)
         {
             // charNo advances by the length of s as given, before any format arguments are
-            // substituted.
-            charNo += s.Length;
+            // substituted. A null s, such as the name of an unnamed variable, adds nothing.
+            charNo += s?.Length ?? 0;
             if (args.Length == 0)
             {
                 builder.Append(s);
@@ -251,7 +251,7 @@ namespace ViperEngine
             AppendLine("else");
             Expression iffalse = Visit(node.IfFalse);
             indent = saveIndent;
-            return Expression.Condition(test, iftrue, iffalse);
+            return Expression.Condition(test, iftrue, iffalse, node.Type);
         }
         [ContractVerification(true)]
         protected override Expression VisitConstant(ConstantExpression node)

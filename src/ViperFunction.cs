@@ -252,9 +252,9 @@ namespace ViperEngine
                     var sourceFreeNodes = sourceFunction.GetFreeNodes();
                     foreach (var sourceFreeNode in sourceFreeNodes)
                     {
-                        if (hasArgumentUpstream.Contains(node))
+                        if (hasArgumentUpstream.Contains(sourceFreeNode))
                         {
-                            // If the function node itself has an argument upstream, skip this node.
+                            // A source free node that depends on an argument here is not free here.
                             continue;
                         }
                         result.Add(sourceFreeNode);

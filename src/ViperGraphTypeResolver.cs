@@ -307,13 +307,13 @@ namespace ViperEngine
                 if (asFunction)
                 {
                     // the node is treated as a function, so its arguments become the parameters
-                    parameterTypes = node.ComputeOrGetFunction().Arguments.Select(a => ResolveType(a.Node, a.OperatorType));
+                    parameterTypes = node.ComputeOrGetFunction().Arguments.Select(a => ResolveType(a.Node, a.OperatorType)).ToArray();
                 }
                 else
                 {
                     // using ViperInputNodes representing its eventual graph inputs, now a destination,
                     // to determine the source types
-                    parameterTypes = node.GraphInputNodes.Select(i => ResolveType(i, i.InputType));
+                    parameterTypes = node.GraphInputNodes.Select(i => ResolveType(i, i.InputType)).ToArray();
                 }
 
                 returnType = ResolveType(node, node.ValueTypeAugmentedOperator);

@@ -605,6 +605,10 @@ namespace ViperEngine
                             {
                                 sb.Append( "function = " ).AppendLine( function.ToString() );
                             }
+                            else
+                            {
+                                sb.AppendLine( "function" );
+                            }
                         }
 
                         BuildString( con.Source.Node, sb, indent + "  " );

@@ -145,7 +145,10 @@ namespace ViperEngine
 
         private static XElement ZipEntryToXElement(ZipArchiveEntry entry)
         {
-            return XElement.Parse(new StreamReader(entry.Open()).ReadToEnd());
+            using (var reader = new StreamReader(entry.Open()))
+            {
+                return XElement.Parse(reader.ReadToEnd());
+            }
         }
 
         public static bool IsPackageValid(string packageFile, StringBuilder errorLog)
@@ -290,7 +293,7 @@ namespace ViperEngine
             try
             {
                 string directory = Path.GetDirectoryName(newPackageLocation);
-                if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
+                if (directory != "" && !Directory.Exists(directory)) Directory.CreateDirectory(directory);
                 // An existing installed package at the destination is overwritten.
                 File.Copy(packageFile, newPackageLocation, true);
             }

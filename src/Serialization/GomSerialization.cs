@@ -35,7 +35,8 @@ namespace ViperEngine.Serialization
             string versionString = "0.0.0";
 
             if (graph.GetGraphVersion() != "" && Version.TryParse(graph.GetGraphVersion().Trim(), out v)) {
-                versionString = v.Major + "." + v.Minor + "." + v.Build;
+                // A version without a build part, such as "1.2", is written with build 0.
+                versionString = v.Major + "." + v.Minor + "." + Math.Max(v.Build, 0);
             }
 
             graphAttributes.Add(new XAttribute(XmlTags.GraphVersionXmlTag, versionString));
@@ -448,7 +449,10 @@ namespace ViperEngine.Serialization
         {
             XAttribute uuidAttr = rootElement.Attribute(XmlTags.ContentIdXmlTag);
 
-            return uuidAttr != null && Guid.TryParse(uuidAttr.Value, out classId);
+            if (uuidAttr == null || !Guid.TryParse(uuidAttr.Value, out Guid parsed))
+                return false;
+            classId = parsed;
+            return true;
         }
         
         public static Version GetVersionFromXml(XElement rootElement)

@@ -420,6 +420,16 @@ namespace ViperEngine.Tests
         }
 
         [Test]
+        public void VersionWithoutBuildReadsBack()
+        {
+            var gom = GomUtilities.ViperGraphToGom(new ViperGraph(Node("Output: compound", Constant("1"))));
+            gom.SetGraphVersion("1.2");
+            var loaded = new GraphObjectModel();
+            GomSerialization.LoadGraphObjectModelFromXElement(loaded, new GraphXML(GomSerialization.SaveGraphObjectModelToXElement(gom), "Versioned.maxcompound"));
+            Assert.AreEqual("1.2.0", loaded.GetGraphVersion());
+        }
+
+        [Test]
         public void Test2()
         {
             // Ids are set on the Viper nodes before conversion, so the GOM nodes can be found by

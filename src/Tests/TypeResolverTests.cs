@@ -445,5 +445,16 @@ namespace ViperEngine.Tests {
 			Assert.AreEqual(typeof(IArray<int>), Util.Util.BuildConcreteMethod(unitOfFloat, new[] { typeof(int) }).ReturnType);
 			Assert.AreEqual(typeof(Action), Util.Util.MakeFuncType(typeof(void)));
 		}
+
+		[Test]
+		public void ContinueOnErrorKeepsTheOperatorSignature() {
+			var count = new ViperGraph(Node("Count"));
+			count.ProcessGraphTransformations();
+			var unit = new ViperGraph(Node("Unit", 1));
+			unit.ProcessGraphTransformations();
+			// Count is not in the resolved graph, so its IArray<T> parameter has no type set.
+			var method = new ViperGraphTypeResolver(unit, true).GetNodeAsFunctionMethodInfo(count.RootNode);
+			Assert.AreEqual(typeof(int), method.ReturnType);
+		}
 	}
 }
