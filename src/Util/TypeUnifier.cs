@@ -148,7 +148,7 @@ namespace ViperEngine.Util
 				for (int i = 0; i < genericArgs.Length; ++i)
 				{
 					Type t = genericArgs[i];
-					// A parameter that appears in no parameter nor the return type has no name.
+					// A type parameter used in neither a parameter nor the return type has no name.
 					if (typesToNames.TryGetValue(t, out string name) && bindings.ContainsKey(name))
 					{
 						Type type = UnifierElementToType(bindings[name]);
