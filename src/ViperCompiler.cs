@@ -608,16 +608,16 @@ namespace ViperEngine
                 var immutableArray = constant as IArray<float>;
                 // Each element becomes its own constant. For example, [1, 2, 3] becomes new
                 // float[] { 1f, 2f, 3f }, which is passed to ArrayToImmutableArray<float>.
-                var py = immutableArray.ToList().Select(f => Expression.Constant(f)).ToArray();
+                var elements = immutableArray.ToList().Select(f => Expression.Constant(f)).ToArray();
 
-                var py_squared = Expression.NewArrayInit(typeof(float), py);
+                var newArray = Expression.NewArrayInit(typeof(float), elements);
 
                 // The lookup is by name alone, so an overload of ArrayToImmutableArray would make
                 // it ambiguous.
                 var mConstructor = typeof(Util.Util).GetMethod("ArrayToImmutableArray").MakeGenericMethod(new Type[] { typeof(float) });
 
                 // Call the resultant method with these arguments
-                return Expression.Call(null, mConstructor, py_squared);
+                return Expression.Call(null, mConstructor, newArray);
 
             }
             else
@@ -738,10 +738,10 @@ namespace ViperEngine
             // Free nodes are built in this scope before the child compiler is created. The child
             // copies _nodesToExpressions, finds their thunk invocations already there, and its
             // nested lambda closes over the outer thunk variables instead of rebuilding them.
-            var localfunc_args = function.GetFreeNodes();
-            foreach (var arg in localfunc_args)
+            var freeNodes = function.GetFreeNodes();
+            foreach (var freeNode in freeNodes)
             {
-                BuildFreeNodeExpression(arg);
+                BuildFreeNodeExpression(freeNode);
             }
 
             var localFuncCompiler = new ViperCompiler(node, this);
@@ -825,7 +825,7 @@ namespace ViperEngine
                 var localpath = Path.GetFileNameWithoutExtension(fileName) + ".txt";
                 try
                 {
-                    // For example, "C:\tools\graph.vpr" gives the debug file "C:\tools\graph.txt".
+                    // For example, "C:\tools\graph.maxtool" gives the debug file "C:\tools\graph.txt".
                     var directory = Path.GetDirectoryName(fileName);
                     if (directory == null)
                     {

@@ -105,8 +105,8 @@ namespace ViperEngine
                     }
                     // Braces with nothing inside, "{}", give an empty float array constant rather
                     // than a string.
-                    var IArray = ParseFloats(valstr, () => new Exception(Resource.InvalidSinglesArrayFormat)).ToIArray();
-                    return CreateArrayConstant(IArray).Instance();
+                    var floatArray = ParseFloats(valstr, () => new Exception(Resource.InvalidSinglesArrayFormat)).ToIArray();
+                    return CreateArrayConstant(floatArray).Instance();
                 }
             }
             catch (Exception)
@@ -187,8 +187,8 @@ namespace ViperEngine
                 return new List<float>();
             }
             // Each comma-separated piece is parsed on its own; an empty piece as in "1,,2" throws.
-            return str.Split(',').Select(x => floatp(x)).ToList();
-            float floatp(string x)
+            return str.Split(',').Select(x => parseFloat(x)).ToList();
+            float parseFloat(string x)
             {
                 if (float.TryParse(x, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out var val))
                 {

@@ -73,21 +73,21 @@ namespace ViperEngine
         {
             Node = node;
             var newArguments = new List<ViperArgument>();
-            foreach (var function in fOld.Arguments)
+            foreach (var argument in fOld.Arguments)
             {
-                var connectionPoint = function.ConnectionPoint;
+                var connectionPoint = argument.ConnectionPoint;
                 if (connectionPoint.Node.Op is ViperCompound)
                 {
                     // Throws KeyNotFoundException if this compound node was not expanded in the
                     // same pass.
                     var replacementNode = inputReplacementsFromIndices[connectionPoint.Node][connectionPoint.Port.Index];
-                    var newFunction = new ViperArgument(new ViperConnectionPoint(replacementNode, 0), function.FunctionArgumentIndex, this);
-                    newArguments.Add(newFunction);
+                    var newArgument = new ViperArgument(new ViperConnectionPoint(replacementNode, 0), argument.FunctionArgumentIndex, this);
+                    newArguments.Add(newArgument);
                 }
                 else
                 {
-                    var newFunction = new ViperArgument(new ViperConnectionPoint(connectionPoint, oldToNewNodes), function.FunctionArgumentIndex, this);
-                    newArguments.Add(newFunction);
+                    var newArgument = new ViperArgument(new ViperConnectionPoint(connectionPoint, oldToNewNodes), argument.FunctionArgumentIndex, this);
+                    newArguments.Add(newArgument);
                 }
             }
             Arguments = newArguments.ToArray();

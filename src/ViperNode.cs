@@ -571,10 +571,10 @@ namespace ViperEngine
                 {
                     sb.Append( " " ).Append( ( node as ViperInputNode ).InputName );
                 }
-                var constantNode = node.Op as ViperConstantBaseOp;
-                if ( constantNode != null )
+                var constantOp = node.Op as ViperConstantBaseOp;
+                if ( constantOp != null )
                 {
-                    sb.Append( " = " ).Append( constantNode.GetConstant() );
+                    sb.Append( " = " ).Append( constantOp.GetConstant() );
                 }
 
                 sb.AppendLine();

@@ -51,7 +51,7 @@ namespace ViperEngine
             //
             //  Create vacant auto types for our argument-types
             //
-            var tupleType = Util.Util.GetFuncTypeFromArgCount(connections.Length);
+            var vacantFuncType = Util.Util.GetFuncTypeFromArgCount(connections.Length);
             // argTypes is indexed the same way as node.Inputs, so position i always describes
             // input i.
             var argTypes = new Type[connections.Length];
@@ -69,19 +69,19 @@ namespace ViperEngine
                             //
                             //  Recurse out comming connected nodes
                             //
-                            var node2 = connections[i].Source.Node;
+                            var sourceNode = connections[i].Source.Node;
                             // The source node must be resolved first, because the dictionary
                             // lookup on the next line would otherwise fail to find it.
-                            MappedConnectionsResolver.ResolveNodesMappedConnections(node2, nodeToResolvedMethodInfo);
+                            MappedConnectionsResolver.ResolveNodesMappedConnections(sourceNode, nodeToResolvedMethodInfo);
 
-                            var mi = Util.Util.GetNodesMethodInfoWithMapping(nodeToResolvedMethodInfo[node2], node2);
+                            var mi = Util.Util.GetNodesMethodInfoWithMapping(nodeToResolvedMethodInfo[sourceNode], sourceNode);
                             argTypes[i] = mi.ReturnType;
                             if (argTypes[i].IsGenericParameter)
                             {
                                 // A still-generic return type is replaced by the placeholder at
                                 // the same position of the vacant Func type built from the input
-                                // count. Unconnected inputs on line 130 use the same placeholders.
-                                argTypes[i] = tupleType.GetGenericArguments()[i];
+                                // count. Unconnected inputs below use the same placeholders.
+                                argTypes[i] = vacantFuncType.GetGenericArguments()[i];
                             }
                         }
                         break;
@@ -99,7 +99,7 @@ namespace ViperEngine
                             //
                             //  Collect up the func arguments of the target.
                             //
-                            var tArgs = new List<Type>();
+                            var funcArgTypes = new List<Type>();
                             // Each argument of the target function adds one parameter type, in
                             // argument order. That type is read from the connected node's
                             // parameter at the connection's port index.
@@ -108,13 +108,13 @@ namespace ViperEngine
                                 //
                                 //  Recurse
                                 //
-                                var node2 = arg.ConnectionPoint.Node;
-                                MappedConnectionsResolver.ResolveNodesMappedConnections(node2, nodeToResolvedMethodInfo);
+                                var argNode = arg.ConnectionPoint.Node;
+                                MappedConnectionsResolver.ResolveNodesMappedConnections(argNode, nodeToResolvedMethodInfo);
 
                                 //
                                 //  Get the args for this connected function.
                                 //
-                                var argTs = Util.Util.GetNodesMethodInfoWithMapping(nodeToResolvedMethodInfo[node2], node2)
+                                var argNodeParameterTypes = Util.Util.GetNodesMethodInfoWithMapping(nodeToResolvedMethodInfo[argNode], argNode)
                                     .GetParameters()
                                     .Select(p => p.ParameterType)
                                     .ToArray();
@@ -122,20 +122,20 @@ namespace ViperEngine
                                 //
                                 //  Create a type
                                 //
-                                tArgs.Add(argTs[arg.ConnectionPoint.Port.Index]);
+                                funcArgTypes.Add(argNodeParameterTypes[arg.ConnectionPoint.Port.Index]);
                             }
                             //
-                            //  Create a type for out targeted funk connections type
+                            //  Create a type for our targeted func connections type
                             //
-                            var funkGenType = funcTarget.Node;
+                            var funcNode = funcTarget.Node;
                             // The function node itself is resolved too, since its return type
                             // becomes the Func's return type.
-                            MappedConnectionsResolver.ResolveNodesMappedConnections(funkGenType, nodeToResolvedMethodInfo);
-                            var funkMi = Util.Util.GetNodesMethodInfoWithMapping(nodeToResolvedMethodInfo[funkGenType], funkGenType);
+                            MappedConnectionsResolver.ResolveNodesMappedConnections(funcNode, nodeToResolvedMethodInfo);
+                            var funcMi = Util.Util.GetNodesMethodInfoWithMapping(nodeToResolvedMethodInfo[funcNode], funcNode);
 
                             // For example, arguments of int and float with a bool return give a
                             // Func type taking int and float and returning bool.
-                            argTypes[i] = Util.Util.MakeFuncType(funkMi.ReturnType, tArgs);
+                            argTypes[i] = Util.Util.MakeFuncType(funcMi.ReturnType, funcArgTypes);
                         }
                         break;
                     }
@@ -145,7 +145,7 @@ namespace ViperEngine
                 //
                 else
                 {
-                    argTypes[i] = tupleType.GetGenericArguments()[i];
+                    argTypes[i] = vacantFuncType.GetGenericArguments()[i];
                 }
             }
 

@@ -255,8 +255,8 @@ namespace ViperEngine
                             return true;
                         }
 
-                        // For example, tool "Blur" and compound "Edge.cmp" give the entry
-                        // "Blur\Compounds\Edge.cmp" on Windows. When reading,
+                        // For example, tool "Blur" and compound "Edge.maxcompound" give the entry
+                        // "Blur\Compounds\Edge.maxcompound" on Windows. When reading,
                         // Path.GetDirectoryName accepts either separator.
                         var entryFileName = Path.Combine(Path.Combine(toolName, "Compounds"), fileName);
 
@@ -335,15 +335,15 @@ namespace ViperEngine
                         if (entry == null)
                             continue;
 
-                        string entryFolder = Path.Combine(destinationFolder, entry.FullName);
+                        string entryPath = Path.Combine(destinationFolder, entry.FullName);
                         // Entries whose full path resolves outside the destination, for example
                         // through "..", are skipped silently and are not added to newFiles.
-                        if (!Path.GetFullPath(entryFolder).StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
+                        if (!Path.GetFullPath(entryPath).StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
                             continue;
 
-                        if (!Directory.Exists(Path.GetDirectoryName(entryFolder)))
+                        if (!Directory.Exists(Path.GetDirectoryName(entryPath)))
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(entryFolder));
+                            Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
                         }
 
                         string destinationFile = Path.Combine(destinationFolder, entry.FullName);

@@ -209,15 +209,15 @@ namespace ViperEngine.Serialization
 
             XElement conns = new XElement(XmlTags.ConnectionsXmlTag);
             rootElement.Add(conns);
-            foreach (Connection kv in graph.GetConnections())
+            foreach (Connection connection in graph.GetConnections())
             {
                 XElement c = new XElement(XmlTags.ConnectionXmlTag);
                 conns.Add(c);
                 // The source node is looked up with GetNode, so the source of a connection is
                 // expected to be an operator node present in the graph.
-                long sourceNodeId = kv.GetSourceSocket().NodeId;
-                long destNodeId = kv.GetDestinationSocket().NodeId;
-                int destSlotIndex = kv.GetDestinationSocket().SlotIndex;
+                long sourceNodeId = connection.GetSourceSocket().NodeId;
+                long destNodeId = connection.GetDestinationSocket().NodeId;
+                int destSlotIndex = connection.GetDestinationSocket().SlotIndex;
                 // The source port is written as an ordinal among the source node's output-bearing
                 // slots, not as the raw slot index; the loader only accepts 0 or 1 and maps them
                 // to the Value and Function output slots. Example: if only slots 2 and 5 carry
@@ -229,7 +229,7 @@ namespace ViperEngine.Serialization
                 for (int idx = 0; idx < node.GetSlotCount(); ++idx) {
                     Slot slot = node.GetSlot(idx);
                     if (slot != null && slot.HasOutputSocket()) {
-                        if (slot.GetSlotIndex() == kv.GetSourceSocket().SlotIndex) {
+                        if (slot.GetSlotIndex() == connection.GetSourceSocket().SlotIndex) {
                             break;
                         }
                         ++srcSlotIdx;

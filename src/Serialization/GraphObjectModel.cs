@@ -389,13 +389,13 @@ namespace ViperEngine.Serialization
         /// </summary>
         public bool CompareGraphProperties(GraphObjectModel otherGraph)
         {
-            var pa = typeof(PropertyNames);
+            var propertyNamesType = typeof(PropertyNames);
             // BindingFlags.Static with Public returns the public static fields of PropertyNames,
             // so the keys are read without listing them a second time.
-            var piList = pa.GetFields(BindingFlags.Public | BindingFlags.Static).Where(mi => mi.Name.StartsWith("Graph")).ToList();
-            foreach (var pi in piList)
+            var graphFields = propertyNamesType.GetFields(BindingFlags.Public | BindingFlags.Static).Where(field => field.Name.StartsWith("Graph")).ToList();
+            foreach (var field in graphFields)
             {
-                var propName = (String)pi.GetValue(typeof(PropertyNames));
+                var propName = (String)field.GetValue(typeof(PropertyNames));
 
                 // A key present on one side and missing on the other counts as a difference.
                 if (Properties.ContainsKey(propName) != otherGraph.Properties.ContainsKey(propName))

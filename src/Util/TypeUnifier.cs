@@ -96,15 +96,15 @@ namespace ViperEngine.Util
 			Unifier.List listNode = elem as Unifier.List;
 			if (listNode != null)
 			{
-				Type oLIstType = UnifierElementToType(listNode.Head);
+				Type headType = UnifierElementToType(listNode.Head);
 				// A List must start with an open generic definition for MakeGenericType to rebuild
 				// it.
-				if (oLIstType == null || oLIstType.IsGenericTypeDefinition == false)
+				if (headType == null || headType.IsGenericTypeDefinition == false)
 				{
 					throw new Exception(Resource.ExpectedGenericTypeDefinitionAtHeadOfList);
 				}
 				Type[] containedTypes = listNode.Tail.Elements.Select(UnifierElementToType).ToArray();
-				return oLIstType.MakeGenericType(containedTypes);
+				return headType.MakeGenericType(containedTypes);
 			}
 
 			Unifier.Variable variableNode = elem as Unifier.Variable;
@@ -138,7 +138,7 @@ namespace ViperEngine.Util
 				Unifier.List methodParameterElements = TypesToUnifierElement(node.ParameterTypesAugmentedOperator);
 				Unifier.List argTypeElements = TypesToUnifierElement(argTypes);
 				// The result is discarded. This call only registers names for parameters that
-				// appear solely in the return type, so the lookup at 593 finds them.
+				// appear solely in the return type, so the name lookup below finds them.
 				TypesToUnifierElement(method.ReturnType);
 
 				bindings = Unifier.Unify(methodParameterElements, argTypeElements);

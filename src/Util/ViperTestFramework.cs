@@ -300,8 +300,8 @@ namespace ViperEngine.Util
 		{
 			// The compound name includes the op identifier, which also ends up in the saved file
 			// name.
-			ViperCompound function = Compound("Compound_" + node.Op.Identifier + "_" + (CmpdCnt++), node);
-			TestCompound(function, validate);
+			ViperCompound compound = Compound("Compound_" + node.Op.Identifier + "_" + (CmpdCnt++), node);
+			TestCompound(compound, validate);
 		}
 
 		public void TestNode<T>(ViperNode node, T expected)
