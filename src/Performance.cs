@@ -40,8 +40,7 @@ namespace ViperEngine
                 sw.Start();
                 action();
                 sw.Stop();
-                var timing = sw.Elapsed;
-                return timing;
+                return sw.Elapsed;
             }
             catch (Exception ex)
             {

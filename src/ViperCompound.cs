@@ -325,7 +325,7 @@ namespace ViperEngine
             ViperCompound other = obj as ViperCompound;
 
             // If parameter is null return false.
-            if ((object)other == null)
+            if (other == null)
             {
                 return false;
             }

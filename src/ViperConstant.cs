@@ -168,7 +168,7 @@ namespace ViperEngine
 
             // Ints and bools fall through to ToString; bools give "True"/"False", which Parse
             // accepts.
-            return (val as object).ToString();
+            return val.ToString();
         }
 
         /// <summary>

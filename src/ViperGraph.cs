@@ -348,18 +348,7 @@ namespace ViperEngine
             // Runs after connections exist, so each new function refers to cloned nodes.
             BackpatchFunctions(oldToNewNodes, inputReplacementsFromIndices);
 
-            foreach (var oldNewNodePair in oldToNewNodes)
-            {
-                if (oldNewNodePair.Key.HasComputedFunction)
-                {
-                    var oldNodeFunction = oldNewNodePair.Key.Function;
-                    var newNodeFunction = oldNewNodePair.Value.Function;
-                }
-            }
-
-            var expandedValueNode = oldToNewNodes[ValueNode];
-            var compound = expandedValueNode.NodeTree.FirstOrDefault(n => n.Op is ViperCompound);
-            return expandedValueNode;
+            return oldToNewNodes[ValueNode];
         }
 
         /// <summary>

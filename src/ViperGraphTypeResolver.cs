@@ -625,8 +625,6 @@ namespace ViperEngine
             q.Enqueue(srcNode);
             ResolveNodesWithConnections(q);
 
-            var dConnection = destNode.Inputs[destNodeInputSlot];
-
             // Recomputes BestTypes and FinalTypes in the middle of resolution, from the
             // constraints gathered so far.
             MethodInfo srcGraphMethod = BuildGraphMethod(srcNode, true);

@@ -68,12 +68,12 @@ namespace ViperEngine
         /// </summary>
         public class MathOps
         {
-            public static float Abs(float x)                { return (float)Math.Abs(x); }
+            public static float Abs(float x)                { return Math.Abs(x); }
             /// <summary>
             /// Math.Abs(int.MinValue) throws OverflowException, because the positive value does not
             /// fit in an int.
             /// </summary>
-            public static int Abs_Integer(int x)            { return (int)Math.Abs(x); }
+            public static int Abs_Integer(int x)            { return Math.Abs(x); }
             public static float Acos(float x)               { return (float)Math.Acos(x); }
             public static float Asin(float x)               { return (float)Math.Asin(x); }
             public static float Atan(float x)               { return (float)Math.Atan(x); }
@@ -100,7 +100,7 @@ namespace ViperEngine
             /// </summary>
             public static int Round(float x)                { return (int)Math.Round(x); }
             public static float RoundAsFloat(float x)       { return (float)Math.Round(x); }
-            public static int Sign(float x)                 { return (int)Math.Sign(x); }
+            public static int Sign(float x)                 { return Math.Sign(x); }
             public static float Sin(float x)                { return (float)Math.Sin(x); }
             public static float Sinh(float x)               { return (float)Math.Sinh(x); }
             public static float Sqrt(float x)               { return (float)Math.Sqrt(x); }

@@ -287,7 +287,7 @@ namespace ViperEngine
             try
             {
                 var op = ViperContext.GlobalContext.GetOp(opIdentifier);
-                node.UpdateGomNodeWithOp(ViperContext.GlobalContext.GetOp(opIdentifier));
+                node.UpdateGomNodeWithOp(op);
                 var resolvedInputTypes =
                     op.InputPorts.Select(i => i.Type).ToList();
                 var resolvedReturnType = op.GetReturnType();

@@ -245,9 +245,7 @@ namespace ViperEngine.Serialization
             }
             c.SetNodeId(this.GetNodeId());
             c.Properties = new Dictionary<string, object>(this.Properties);
-            var isd = this.GetInputNodeData();
-
-            c.SetInputNodeData(isd.Clone());
+            c.SetInputNodeData(this.GetInputNodeData().Clone());
             return c;
         }
 

@@ -1066,8 +1066,8 @@ namespace ViperEngine.Tests
             // and Is_NaN are used instead.
             Assert.IsTrue(Single.IsNaN(ConstantOps.NaN()));
             Assert.IsTrue(MathOps.Is_NaN(ConstantOps.NaN()));
-            Assert.IsTrue(!MathOps.Is_NaN(((Single)1.0f)));
-            Assert.IsTrue(!MathOps.Is_NaN(((Single)0.0f)));
+            Assert.IsTrue(!MathOps.Is_NaN(1.0f));
+            Assert.IsTrue(!MathOps.Is_NaN(0.0f));
         }
 
         [Category("Test Operators")]

@@ -60,8 +60,7 @@ namespace ViperEngine.Util
 					// Slot 0 is derived from slot 1 via updateFxn. If slot 1 is empty, it falls
 					// back to initFxn.
 					CacheValue<T> prev = Buffer[1] as CacheValue<T>;
-					CacheValue<T> newCached = (prev != null) ? new CacheValue<T>(updateFxn(prev.Value)) : new CacheValue<T>(initFxn());
-					Buffer[0] = newCached;
+					Buffer[0] = (prev != null) ? new CacheValue<T>(updateFxn(prev.Value)) : new CacheValue<T>(initFxn());
 				}
 			}
 			// Slots deeper than 0 are never computed here, so an empty one yields the default.
