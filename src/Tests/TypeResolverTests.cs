@@ -37,10 +37,10 @@ namespace ViperEngine.Tests {
 			var argArray0 = Input("array", "intArray");
 			var argArray1 = Input("array", "boolArray");
 			Function arg2 = Fxn("Multiply", Node("Pass-through: Int32"),Node("AsInt", Node("Pass-through: Boolean")));
-			var VNE = Compound("CombineGenericsTest", Node("Combine", argArray0, argArray1, arg2));
+			var combineCompound = Compound("CombineGenericsTest", Node("Combine", argArray0, argArray1, arg2));
 			// The expected result {10} is a one-element sequence; the two arrays are passed in the
 			// order their Inputs were declared.
-			TestCompound(VNE, Enumerable.Range(10, 1), ImmutableArray.Create(10), ImmutableArray.Create(true));
+			TestCompound(combineCompound, Enumerable.Range(10, 1), ImmutableArray.Create(10), ImmutableArray.Create(true));
 		}
 
 		[Test]
@@ -53,11 +53,11 @@ namespace ViperEngine.Tests {
 			// Unlike the pinned Int32 and Boolean pass-throughs in the other combine tests, these
 			// are generic, so their types must be inferred from what Combine feeds them.
 			Function arg2 = Fxn("Multiply", Node("Pass-through: any"), Node("AsInt", Node("Pass-through: any")));
-			var VNE = Compound("CombineGenericsTest", Node("Combine", item00, item01, arg2));
+			var combineCompound = Compound("CombineGenericsTest", Node("Combine", item00, item01, arg2));
 			// Scalars go through unitAsCompound, whose input is "any", so Int32 and Boolean must
 			// survive the compound boundary; the expected result is still the one-element sequence
 			// {10}.
-			TestCompound(VNE, Enumerable.Range(10, 1), 10, true);
+			TestCompound(combineCompound, Enumerable.Range(10, 1), 10, true);
 		}
 		
 		[Test]
@@ -67,8 +67,8 @@ namespace ViperEngine.Tests {
 			var item00 = Node("unitAsCompound", Input("Int32","int1"));
 			var item01 = Node("unitAsCompound", Input("Boolean", "bool1"));
 			Function arg2 = Fxn("Multiply", Node("Pass-through: Int32"), Node("AsInt", Node("Pass-through: Boolean")));
-			var VNE = Compound("CombineGenericsTest", Node("Combine", item00, item01, arg2));
-			TestCompound(VNE, Enumerable.Range(10, 1), 10, true);
+			var combineCompound = Compound("CombineGenericsTest", Node("Combine", item00, item01, arg2));
+			TestCompound(combineCompound, Enumerable.Range(10, 1), 10, true);
 		}
 		
 		[Test]

@@ -59,12 +59,12 @@ namespace ViperEngine.Util
 			}
 			else if (t.IsGenericType)
 			{
-				List<Unifier.Element> Elements = new List<Unifier.Element>();
+				List<Unifier.Element> elements = new List<Unifier.Element>();
 				var genType = t.GetGenericTypeDefinition();
 				Unifier.Constant head = new Unifier.Constant(genType.Name, genType);
-				Elements.Add(head);
-				Elements.AddRange(t.GetGenericArguments().Select(TypeToUnifierElement));
-				result = new Unifier.List(Elements);
+				elements.Add(head);
+				elements.AddRange(t.GetGenericArguments().Select(TypeToUnifierElement));
+				result = new Unifier.List(elements);
 			}
 			else
 			{
@@ -76,13 +76,13 @@ namespace ViperEngine.Util
 
 		private Unifier.List TypesToUnifierElement(params Type[] types)
 		{
-			List<Unifier.Element> Elements = new List<Unifier.Element>();
+			List<Unifier.Element> elements = new List<Unifier.Element>();
 			foreach (Type t in types)
 			{
 				Id++;
-				Elements.Add(TypeToUnifierElement(t));
+				elements.Add(TypeToUnifierElement(t));
 			}
-			return new Unifier.List(Elements);
+			return new Unifier.List(elements);
 		}
 
 		private static Type UnifierElementToType(Unifier.Element elem)
