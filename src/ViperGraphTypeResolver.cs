@@ -615,7 +615,7 @@ namespace ViperEngine
             }
         }
 
-        void ConstrainFunctionOutput(ViperNode srcNode, ViperNode destNode, Type destType, int destNodeInputSlot)
+        void ConstrainFunctionOutput(ViperNode srcNode, ViperNode destNode, Type destType)
         {
             // in the destNode the input is just a thing
             // in srcNode it needs to be treated as function
@@ -700,7 +700,7 @@ namespace ViperEngine
                         // A connection not passed as a value hands the source over as a function,
                         // so its output is constrained as a Func.
                         if (!connection.AsValue)
-                            ConstrainFunctionOutput(srcNode, node, destType, i);
+                            ConstrainFunctionOutput(srcNode, node, destType);
                         else
                             AddConstraint(srcNode, srcType, node, destType);
 
